@@ -1,27 +1,9 @@
-using Elvavex.Shop.Converters;
-using System.Text.Json.Serialization;
-using Elvavex.Shop.Models.Orders;
-
 namespace Elvavex.Discounts.Models;
 
-public class DiscountCoupon : DiscountAbstract, IPreferredContent
+public partial class DiscountCoupon
 {
 	public override bool IsComplexView => true;
 	public override string? UrlPath => null;
-
-	public SourceType SourceType { get; set; }
-
-	/// <summary>
-	/// Kept out of JSON; its order numbers are exposed through OrderNumbers.
-	/// </summary>
-	[JsonIgnore]
-	[JsonPropertyOrder(int.MaxValue)]
-	public ICollection<Order_DiscountCoupon>? Orders { get; set; }
-
-	/// <summary>
-	/// Yields an empty string when Orders is null.
-	/// </summary>
-	public string? OrderNumbers => Orders?.Select(it => it.OrderNumber).ToString(", " )??string.Empty;
 }
 
 public enum DiscountType

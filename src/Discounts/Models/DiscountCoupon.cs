@@ -3,7 +3,7 @@ using System.ComponentModel.DataAnnotations.Schema;
 
 namespace Elvavex.Discounts.Models;
 
-public class DiscountCoupon : ContentBase
+public partial class DiscountCoupon : ContentBase
 {
 	public DiscountCoupon() : base("DiscountCoupon") {
 		// New coupons default to the "base" repository; CreateCoupons replaces an empty value with

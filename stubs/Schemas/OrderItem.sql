@@ -1,0 +1,9 @@
+CREATE TABLE "OrderItem" (
+	"UUID" TEXT NOT NULL PRIMARY KEY,
+	"ParentUUID" TEXT NULL,
+	"Repository" TEXT NULL,
+	"OrderUUID" TEXT NULL,
+	"ProductUUID" TEXT NULL,
+	"Amount" INTEGER NOT NULL,
+	"ItemPriceWithVat" TEXT NULL
+);
