@@ -16,7 +16,7 @@ namespace Elvavex.Enumerables
 namespace Elvavex.Web.Models
 {
 	public enum GridFieldType { Text, Link }
-	public enum EditFieldType { Text, Int, Float, DateTime, Enum, Html }
+	public enum EditFieldType { Text, Int, Float, DateTime }
 
 	public class FloatEditOptions
 	{
@@ -50,33 +50,29 @@ namespace Elvavex.Web.Models
 	{
 		public PropertyInfo Property { get; } = property;
 		public string? Title { get; private set; }
-		public string? Description { get; private set; }
-		public string? Group { get; private set; }
-		public bool ShowLabel { get; private set; } = true;
 		public int? GridOrder { get; protected set; }
 		public Func<object, object?>? GridFormat { get; protected set; }
-		public EditFieldType Editor { get; private set; } = EditFieldType.Text;
-		public object? EditorOptions { get; private set; }
 		public Dictionary<int, string>? Choices { get; private set; }
 		public List<(string Text, Func<EditableFieldInfo, object?, Task> OnClick)> Buttons { get; } = [];
 		string? notNullMessage;
 		readonly List<(Func<EditableFieldInfo, object?, object?, bool> Check, string Message)> validations = [];
 
-		public EditableFieldInfo WithTitle(string title, string? description = null) { Title = title; Description = description; return this; }
+		public EditableFieldInfo WithTitle(string title, string? description = null) { Title = title; return this; }
 		public EditableFieldInfo WithNotNull(string message) { notNullMessage = message; return this; }
 		public EditableFieldInfo WithValidation(Func<EditableFieldInfo, object?, object?, bool> check, string message) { validations.Add((check, message)); return this; }
 		public EditableFieldInfo WithButton(string text, Func<EditableFieldInfo, object?, Task> onClick) { Buttons.Add((text, onClick)); return this; }
-		public EditableFieldInfo WithEditor(EditFieldType editor, object? options = null) { Editor = editor; EditorOptions = options; return this; }
-		public EditableFieldInfo WithHtmlEditor() => WithEditor(EditFieldType.Html);
-		public EditableFieldInfo WithoutLabel() { ShowLabel = false; return this; }
-		public EditableFieldInfo WithGroup(string group) { Group = group; return this; }
+		// The form's look (editor, label, group) is the host's renderer's and is not kept here.
+		public EditableFieldInfo WithEditor(EditFieldType editor, object? options = null) => this;
+		public EditableFieldInfo WithHtmlEditor() => this;
+		public EditableFieldInfo WithoutLabel() => this;
+		public EditableFieldInfo WithGroup(string group) => this;
 		public EditableFieldInfo If(bool condition, Func<EditableFieldInfo, EditableFieldInfo> then) => condition ? then(this) : this;
 
 		public EditableFieldInfo WithEnumEditor<TEnum>(Func<EnumEditOptions, EnumEditOptions> configure) where TEnum : struct, Enum
 		{
 			Choices = Enum.GetValues<TEnum>().ToDictionary(it => Convert.ToInt32(it), it => it.GetEnumDescription());
 			configure(new EnumEditOptions()).FilterItems?.Invoke(Choices);
-			return WithEditor(EditFieldType.Enum);
+			return this;
 		}
 
 		public object? GetValue(object? target) => target is null ? null : Property.GetValue(target);
