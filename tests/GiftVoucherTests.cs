@@ -68,8 +68,9 @@ public class GiftVoucherTests
 	}
 
 	[Fact]
-	public async Task OtherStatesAndProductsGetNoneUnlessTheHookDecides()
+	public async Task OtherStatesProductsAndVetoedChangesGetNoneUnlessTheHookDecides()
 	{
+		await host.GetRequiredService<Shop.Services.OrderService>().ChangeOrderStateAsync(await placeOrder(), "paid", onBeforeSave: _ => Task.FromResult(false));
 		await host.GetRequiredService<IStateManager>().ChangeOrderStateAsync(await placeOrder(), "sent");
 		await host.GetRequiredService<IStateManager>().ChangeOrderStateAsync(await placeOrder(product: "book"), "paid");
 		Assert.Empty(TestHost.Coupons());

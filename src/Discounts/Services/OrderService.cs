@@ -73,13 +73,17 @@ public class OrderService : Shop.Services.OrderService
 		Func<Order, Task<bool>> onBeforeSave = null
 	)
 	{
+		// Runs only once the state change is saved: a vetoed or failed save creates no coupons
+		// and sends no gift mail.
+		var saved = onBeforeSave is null;
+		await base.ChangeOrderStateAsync(order, orderState, sendMails,
+			onBeforeSave is null ? null : async o => saved = await onBeforeSave(o));
+		if (!saved)
+			return;
+
 		using (var ctx = RepositoryDbContext.Create(order.Repository)) {
-			// Runs before the state change is saved, so coupons and the gift mail exist even if
-			// the later save fails.
 			await checkGiftVouchers(order, orderState, ctx);
 		}
-
-		await base.ChangeOrderStateAsync(order, orderState, sendMails, onBeforeSave);
 	}
 
 	protected virtual async Task checkGiftVouchers(Order order, string orderState, RepositoryDbContext ctx)
@@ -113,7 +117,7 @@ public class OrderService : Shop.Services.OrderService
 								ParentUUID = item.UUID,
 								// Value - для использования
 								Value = item.ItemPriceWithVat ?? 0,
-								Name = $"Dárkový poukaz hodnoty {item.ItemPriceWithVat ?? 0:N0}",
+								Name = args.Name ?? $"Dárkový poukaz hodnoty {item.ItemPriceWithVat ?? 0:N0}",
 								UseCount = 0,
 								MaxUseCount = 1
 							};
