@@ -27,7 +27,7 @@ public partial class DiscountCoupon : ContentBase
 	[NotMapped]
 	public SourceType SourceType { get => (SourceType)(Source ?? 0); set => Source = (int)value; }
 
-	public virtual int? Type { get; set; } = 20;
+	public virtual int? Type { get; set; } = (int)DiscountType.Nominal;
 
 	public virtual string? Name { get; set; }
 

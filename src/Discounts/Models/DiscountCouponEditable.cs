@@ -87,7 +87,7 @@ namespace Elvavex.Discounts.Models
         {
             // With no target, or a dummy one, autosave and delete are turned off.
             var discount = context.GetTarget<DiscountCoupon>();
-            var options = new EditableOptions
+            return new EditableOptions
             {
                 AllowAutosave = !(discount?.IsDummy ?? true),
                 AllowPopupEdit = true,
@@ -96,7 +96,6 @@ namespace Elvavex.Discounts.Models
                 DeleteConfirm = $"Opravdu chcete smazat slevový kód: {discount?.Code} - {discount?.Name}?",
                 EditTitle = "Slevový kupon"
             };
-            return options;
         }
     }
 }

@@ -16,7 +16,7 @@ public class DiscountService : Shop.Services.DiscountService
 	protected ReportService reportService;
 
 	public DiscountService(
-		// setup one-to-one with DiscountsOptionsFactory
+		// the singleton that AddElvavexDiscounts registers
 		DiscountsOptions options,
 		MessageService messageService,
 		ReportService reportService
@@ -38,18 +38,18 @@ public class DiscountService : Shop.Services.DiscountService
 		var now = DateTime.Now;
 		// ValidTo is inclusive of its whole day: ValidTo 10 March still matches at 23:59 that day,
 		// since 10 March + 1 day > now. A null MaxUseCount means unlimited uses.
-		var r = q.FirstOrDefault(it =>
+		var coupon = q.FirstOrDefault(it =>
 			(it.ValidFrom == null || it.ValidFrom <= now) &&
 			(it.ValidTo == null || it.ValidTo.Value.AddDays(1) > now) &&
 			(it.UseCount ?? 0) < (it.MaxUseCount ?? Int32.MaxValue));
 
-		if (r is not null)
+		if (coupon is not null)
 			return new Shop.Models.DiscountCode {
-				Code = r.Code,
-				Type = (DiscountCodeType)r.Type!,
-				NominalDiscount = r.DiscountType == DiscountType.Nominal ? r.Value : 0,
-				PercentDiscount = r.DiscountType == DiscountType.Percentual ? r.Value : 0,
-				Info = r.Name
+				Code = coupon.Code,
+				Type = (DiscountCodeType)coupon.Type!,
+				NominalDiscount = coupon.DiscountType == DiscountType.Nominal ? coupon.Value : 0,
+				PercentDiscount = coupon.DiscountType == DiscountType.Percentual ? coupon.Value : 0,
+				Info = coupon.Name
 			};
 
 		// A matching code that fails the date or use-count test gets the "no longer valid" message
@@ -78,10 +78,10 @@ public class DiscountService : Shop.Services.DiscountService
 
 	public virtual async Task SendGiftMail(Order order, params DiscountCoupon[] coupons)
 	{
-		// 1) Если задан UUID шаблона письма — отправляем
+		// Если задан UUID шаблона письма — отправляем
 		if (!String.IsNullOrEmpty(options.GiftVoucherMailUUID))
 		{
-			// 2) Формируем базовый конфиг
+			// Формируем базовый конфиг
 			var cfg = new MailConfig { SiteName = order.OrderSite, UUID = options.GiftVoucherMailUUID };
 			// Throws rather than sending when the configured mail template is missing for the
 			// order's site.
@@ -164,11 +164,11 @@ public class DiscountService : Shop.Services.DiscountService
 			var code = codes[i];
 			// Unlike checkCode, no trim is applied here, so stored codes with spaces will not
 			// match.
-			var cupon = ctx.Set<DiscountCoupon>().FirstOrDefault(it => it.Code!.ToLower() == code);
-			if (cupon is not null) {
-				cupon.UseCount = (cupon.UseCount ?? 0) + 1;
-				cupon.OrderNumbers = cupon.OrderNumbers.AddWithSeparator(order.Number, ", ");
-				ctx.Save(cupon, true, null);
+			var coupon = ctx.Set<DiscountCoupon>().FirstOrDefault(it => it.Code!.ToLower() == code);
+			if (coupon is not null) {
+				coupon.UseCount = (coupon.UseCount ?? 0) + 1;
+				coupon.OrderNumbers = coupon.OrderNumbers.AddWithSeparator(order.Number, ", ");
+				ctx.Save(coupon, true, null);
 			}
 		}
 	}

@@ -47,7 +47,7 @@ public class OrderService : Shop.Services.OrderService
 	{
 		// Wraps the caller's configuration so gift voucher handling also runs on newly saved
 		// orders.
-		var order = await base.SaveNewOrder(model, o => {
+		return await base.SaveNewOrder(model, o => {
 			optionsConfigure?.Invoke(o);
 
 			// сохраняем ваш существующий хук
@@ -63,7 +63,6 @@ public class OrderService : Shop.Services.OrderService
 					await oldAfterSaveAsync(m, ctx);
 			};
 		});
-		return order;
 	}
 
 	public override async Task ChangeOrderStateAsync(
@@ -89,7 +88,7 @@ public class OrderService : Shop.Services.OrderService
 	protected virtual async Task checkGiftVouchers(Order order, string orderState, RepositoryDbContext ctx)
 	{
 		if (options.AllowGiftVouchers) {
-			// 1) выборка кандидатов
+			// выборка кандидатов
 			var action = options.OnCheckGiftVoucher ?? checkGiftVoucherItem;
 			// The hook or default check decides per item; coupons are only built when it sets
 			// CreateCoupon.
@@ -104,7 +103,7 @@ public class OrderService : Shop.Services.OrderService
 
 				var res = new List<DiscountCoupon>();
 				if (args.CreateCoupon) {
-					// 2) Только если купоны для позиции ещё не сгенерированы
+					// Только если купоны для позиции ещё не сгенерированы
 					if (!ctx.Set<DiscountCoupon>().Where(it => it.ParentUUID == item.UUID).Any()) {
 						// One single-use coupon per unit: an item with Amount 3 at 500 yields
 						// three coupons worth 500 each.
@@ -130,17 +129,17 @@ public class OrderService : Shop.Services.OrderService
 
 
 			// Loaded items take precedence; the database is queried only when Items is null.
-			var giftVouchers = order.Items ?? ctx
+			var items = order.Items ?? ctx
 				.Set<OrderItem>()
 				.Where(it => it.OrderUUID == order.UUID)
 				.ToList();
 
-			var newCoupons = giftVouchers
+			var newCoupons = items
 				.SelectMany(itemCheck)
 				.ToArray();
 
 			if (newCoupons.Any()) {
-				// 3) Создаём купоны (без отправки!)
+				// Создаём купоны (без отправки!)
 				discountService.CreateCoupons(
 					order.OrderSite,
 					newCoupons);
